@@ -14,15 +14,14 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 
 namespace CrewTrials
 {
     internal enum TrialPhase { Idle, Sequence, Plates, Exit, Won, Failed, Aborted }
     internal enum TrialMessage : byte
     {
-        Request = 128, Reset = 129, Offer = 130, Respond = 131, Press = 132,
-        Correct = 133, Incorrect = 134, Plate = 135
+        Use = 1, Press = 2, Sync = 3, Reset = 128, State = 129, Participant = 130,
+        Transfer = 131, Cargo = 132, Speech = 133, Damage = 134, Notice = 135
     }
 
     internal struct TrialPacket
@@ -254,6 +253,84 @@ namespace CrewTrials
                 finally { current.SetValue(null, previous); }
             }
             catch (Exception error) { Plugin.Log?.LogWarning("Pruefung: Bot-Hinweis nicht zugestellt: " + error.GetBaseException().Message); }
+        }
+    }
+
+    internal sealed class TrialArena
+    {
+        private static readonly string[] Names = { "ROT", "GELB", "BLAU", "NOTAUS" };
+        private readonly List<GameObject> gates = new();
+        private NavMeshDataInstance navMesh;
+        internal GameObject Root { get; private set; }
+        internal Vector3 Origin { get; private set; }
+        internal bool Enclosed { get; private set; }
+        internal bool Exists => Root != null;
+        internal Dictionary<int, Transform> Switches { get; } = new();
+        internal Vector3[] Plates { get; private set; }
+        internal Vector3 Exit { get; private set; }
+
+        internal void Build(bool enclosed, Vector3 origin, bool navigation)
+        {
+            Clear();
+            Enclosed = enclosed; Origin = origin;
+            Root = new GameObject(enclosed ? "CrewTrials_Facility" : "CrewTrials_MoonCourse");
+            Root.transform.position = origin;
+            float plates = enclosed ? 15f : 3.5f;
+            Plates = new[] { origin + new Vector3(-2f, 0, plates), origin + new Vector3(2f, 0, plates) };
+            Exit = origin + new Vector3(0, 0, enclosed ? 27f : 9f);
+            if (enclosed) Facility(Root.transform, navigation);
+            var colors = new[] { new Color(.7f, .05f, .04f), new Color(.85f, .7f, .08f), new Color(.08f, .2f, .75f), new Color(.45f, 0, 0) };
+            for (int key = 0; key < 4; key++)
+            {
+                Vector3 at = key < 3 ? new Vector3(-2f + 2f * key, 1.2f, 6.5f) : new Vector3(3f, 1.2f, 9f);
+                GameObject button = TrialVisuals.Box("switch_" + Names[key], Root.transform, at, new Vector3(.4f, .4f, .2f), TrialVisuals.Material("switch_" + key, colors[key]), true);
+                button.GetComponent<Collider>().isTrigger = true; button.tag = "InteractTrigger"; button.layer = 9;
+                var trigger = button.AddComponent<InteractTrigger>(); trigger.holdInteraction = false; trigger.onInteract = new InteractEvent();
+                int pressed = key; trigger.onInteract.AddListener(player => TrialNet.RequestSwitch(player, pressed));
+                TrialVisuals.Label(Root.transform, at + new Vector3(0, .6f, 0), Names[key], 1.5f);
+                Switches[key] = button.transform;
+            }
+            for (int i = 0; i < 2; i++) TrialVisuals.Box("plate_" + i, Root.transform, Plates[i] - origin + new Vector3(0, .02f, 0), new Vector3(1.6f, .04f, 1.6f), TrialVisuals.Material("plate", new Color(.85f, .75f, .1f)));
+            TrialVisuals.Box("exit", Root.transform, Exit - origin + new Vector3(0, .02f, 0), new Vector3(2.4f, .04f, 2f), TrialVisuals.Material("exit", new Color(.1f, .7f, .2f)));
+            TrialVisuals.Label(Root.transform, Exit - origin + new Vector3(0, 2f, 0), "AUSGANG");
+        }
+
+        private void Facility(Transform root, bool navigation)
+        {
+            Material floor = TrialVisuals.Material("floor", new Color(.3f, .31f, .3f)), wall = TrialVisuals.Material("wall", new Color(.42f, .44f, .4f)), gate = TrialVisuals.Material("gate", new Color(.55f, .12f, .05f));
+            var sources = new List<NavMeshBuildSource>();
+            for (int room = 0; room < 3; room++)
+            {
+                float z = 5f + room * 10f;
+                GameObject part = TrialVisuals.Box("floor_" + room, root, new Vector3(0, -.1f, z), new Vector3(11.4f, .2f, 10f), floor, true);
+                sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Box, size = part.transform.localScale, transform = Matrix4x4.TRS(part.transform.position, Quaternion.identity, Vector3.one) });
+                TrialVisuals.Box("ceiling_" + room, root, new Vector3(0, 3.6f, z), new Vector3(11.4f, .2f, 10f), wall, true);
+                for (int side = -1; side <= 1; side += 2) TrialVisuals.Box("wall_" + room, root, new Vector3(side * 5.6f, 1.75f, z), new Vector3(.2f, 3.5f, 10f), wall, true);
+                TrialVisuals.Label(root, new Vector3(0, 2.8f, z - 4.8f), "PRUEFUNGSRAUM " + new string('I', room + 1));
+            }
+            for (int end = 0; end < 2; end++) TrialVisuals.Box("end_wall", root, new Vector3(0, 1.75f, end * 30f), new Vector3(11.4f, 3.5f, .2f), wall, true);
+            for (int door = 1; door < 3; door++)
+            {
+                for (int side = -1; side <= 1; side += 2) TrialVisuals.Box("door_wall", root, new Vector3(side * 3.2f, 1.75f, door * 10f), new Vector3(5f, 3.5f, .2f), wall, true);
+                TrialVisuals.Box("lintel", root, new Vector3(0, 2.95f, door * 10f), new Vector3(1.4f, 1.1f, .2f), wall, true);
+                gates.Add(TrialVisuals.Box("gate_" + door, root, new Vector3(0, 1.2f, door * 10f), new Vector3(1.4f, 2.4f, .3f), gate, true));
+            }
+            foreach (Transform part in root.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = 8;
+            if (navigation) navMesh = NavMesh.AddNavMeshData(NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByID(0), sources, new Bounds(Origin + new Vector3(0, 1.5f, 15f), new Vector3(12f, 4f, 31f)), Vector3.zero, Quaternion.identity));
+        }
+
+        internal Vector3 Spawn(int i) => Origin + new Vector3(-3f + 2f * (i % 4), 0, 1.5f + 1.1f * (i / 4 % 4));
+
+        internal void Apply(TrialPhase phase)
+        {
+            for (int i = 0; i < gates.Count; i++) if (gates[i] != null) gates[i].SetActive(phase < (i == 0 ? TrialPhase.Plates : TrialPhase.Exit));
+        }
+
+        internal void Clear()
+        {
+            if (navMesh.valid) navMesh.Remove();
+            if (Root != null) UnityEngine.Object.Destroy(Root);
+            Root = null; Switches.Clear(); gates.Clear(); Plates = null;
         }
     }
 

@@ -9,7 +9,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.EventSystems;
 using Object = UnityEngine.Object;
 
 namespace CrewTrials;
