@@ -136,10 +136,10 @@ namespace UnityEngine
   static IEnumerable<MonoBehaviour> Running() => Object.All.OfType<MonoBehaviour>().ToArray().Where(b => !b.destroyed && b.awake && b.enabled && b.gameObject.activeInHierarchy);
   public static void Frame(float delta = 1 / 30f)
   {
-   Time.time += delta; Time.frameCount++;
+   Time.time += delta; Time.frameCount++; var resumed = routines.ToArray();
    foreach (var b in Running()) if (!b.started) { b.started = true; if (Call(b, "Start") is IEnumerator routine && routine.MoveNext()) routines.Add((b, routine)); }
    foreach (var b in Running()) Call(b, "Update");
-   foreach (var r in routines.ToArray()) if (r.owner.destroyed || !r.routine.MoveNext()) routines.Remove(r);
+   foreach (var r in resumed) if (r.owner.destroyed || !r.routine.MoveNext()) routines.Remove(r);
    GUI.Drawn.Clear(); foreach (var b in Running()) Call(b, "OnGUI");
   }
   public static void Run(float seconds) { for (int i = 0; i < Math.Round(seconds * 30); i++) Frame(); }
