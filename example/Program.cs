@@ -7,7 +7,7 @@ using UnityEngine;
 Lobby.Reset(Path.Combine(Environment.CurrentDirectory, "BepInEx"));
 new GameObject("BepInEx_Manager").AddComponent<CrewTrials.Plugin>();
 StartOfRound round = Lobby.Host();
-Engine.Frame();
+Engine.Run(.4f);
 Console.WriteLine("Lobby hosted. Commands: wait S | land | leave | grab P | use P | use2 P | goto P X Y Z | goto P NAME | interact P | bot P | hud | quit");
 for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
 {
