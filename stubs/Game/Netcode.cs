@@ -8,7 +8,7 @@ using UnityEngine;
 namespace Unity.Netcode
 {
  public enum NetworkDelivery { ReliableSequenced = 2 }
- public sealed class NetworkClient { public ulong ClientId; }
+ public sealed class NetworkClient { }
  public sealed class NetworkSpawnManager { public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new(); }
  public sealed class NetworkManager
  {

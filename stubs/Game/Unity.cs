@@ -147,7 +147,7 @@ namespace UnityEngine
  }
  public static class Time { public static float time { get; internal set; } public static int frameCount { get; internal set; } }
  public static class Application { public static bool runInBackground; }
- public static class Screen { public static int width => 1920; public static int height => 1080; }
+ public static class Screen { public static int width => 1920; }
  public static class Resources { public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.All.OfType<T>().ToArray(); }
  public static class GUI
  {
