@@ -44,7 +44,7 @@ public static class Lobby
  public static void Walk(PlayerControllerB player, Vector3 target)
  {
   var controller = player.GetComponent<CharacterController>(); var round = StartOfRound.Instance;
-  for (Vector3 last = target * 2; Vector3.Distance(player.transform.position, target) > .01f && Vector3.Distance(last, player.transform.position) > 1e-4f; Engine.Frame())
+  for (Vector3 last = Vector3.one * float.MaxValue; Vector3.Distance(player.transform.position, target) > .01f && Vector3.Distance(last, player.transform.position) > 1e-4f; Engine.Frame())
   { last = player.transform.position; var step = target - last; controller.Move(step.magnitude > .15f ? step.normalized * .15f : step); }
   player.isInElevator = player.isInHangarShipRoom = round.shipBounds.bounds.Contains(player.transform.position);
   Console.WriteLine("[Game] " + player.playerUsername + " is at " + player.transform.position + (player.isInHangarShipRoom ? " in the ship" : ""));
