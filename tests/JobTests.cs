@@ -189,12 +189,17 @@ public class JobTests : World
     }
 
     [Fact]
-    public void Finish_WhenTheShipLeavesTheFacilityCrewGoesToTheShip()
+    public void Finish_WhenTheShipLeavesOrTheRoundChangesTheFacilityCrewGoesToTheShip()
     {
         Start(); Begin(1);
         Lobby.Leave();
         Assert.Equal(TrialPhase.Aborted, Net.Phase);
         Assert.Equal((new Vector3(-.6f, .1f, 0), true), (Player(0).transform.position, Player(0).isInHangarShipRoom));
+        Assert.Contains("CrewTrials beendet: Aborted, Abflug=True", Out);
+        Start(); Begin(1);
+        var next = new GameObject("NextRound").AddComponent<StartOfRound>(); next.allPlayerScripts = round.allPlayerScripts; next.middleOfShipNode = round.middleOfShipNode;
+        StartOfRound.Instance = next; Engine.Frame();
+        Assert.Equal((new Vector3(-.6f, .1f, 0), TrialPhase.Idle), (Player(0).transform.position, Net.Phase));
         Assert.Contains("CrewTrials beendet: Aborted, Abflug=True", Out);
     }
 
@@ -211,16 +216,18 @@ public class JobTests : World
         Deliver(2, use);
         Deliver(1, use with { Slot = 0 });
         Deliver(1, use with { Epoch = epoch + 1 });
+        Deliver(1, use with { Sequence = 3 });
         Assert.Equal(TrialPhase.Idle, Net.Phase);
-        Engine.Run(.2f); Deliver(1, use with { Sequence = 3 });
+        Engine.Run(.2f); Deliver(1, use with { Sequence = 4 });
         Assert.Equal(TrialPhase.Sequence, Net.Phase);
         epoch = Read(Outbox.Last(m => m.To == 1 && Read(m.Data).Kind == TrialMessage.Reset).Data).Epoch;
         Assert.Contains(Outbox, m => m.To == 1 && Read(m.Data) is { Kind: TrialMessage.Participant, Slot: 1 });
-        Walk(1, Arena.Switches[2].position);
-        var press = new TrialPacket { Kind = TrialMessage.Press, Epoch = epoch, Sequence = 3, Slot = 1, Code = 2 };
+        Walk(1, Arena.Switches[2].position); Walk(0, Arena.Switches[2].position);
+        var press = new TrialPacket { Kind = TrialMessage.Press, Epoch = epoch, Sequence = 5, Slot = 0, Code = 2 };
         Deliver(1, press);
+        Engine.Run(.2f); Deliver(1, press with { Slot = 1 });
         Assert.Equal("0 / 3", Net.ProgressText);
-        Deliver(1, press with { Sequence = 4 }); Engine.Frame();
+        Deliver(1, press with { Slot = 1, Sequence = 6 }); Engine.Frame();
         Assert.Equal("1 / 3", Net.ProgressText);
     }
 

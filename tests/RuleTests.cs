@@ -125,6 +125,7 @@ public class RuleTests : World
         Vector3 blue = Arena.Switches[2].position;
         void Try(Vector3 offset) { Player(0).transform.position = new Vector3(blue.x, 0, blue.z) + offset; TrialNet.RequestSwitch(Player(0), 2); Engine.Run(.3f); }
         Try(new Vector3(0, 0, -2.5f));
+        Assert.Equal("0 / 3", Net.ProgressText);
         var wall = GameObject.CreatePrimitive(PrimitiveType.Cube); wall.transform.position = blue + new Vector3(0, -.2f, -1); wall.transform.localScale = new Vector3(2, 2, .2f);
         Try(new Vector3(0, 0, -2));
         Assert.Equal("0 / 3", Net.ProgressText);
