@@ -91,10 +91,8 @@ namespace UnityEngine
   public Transform transform => gameObject.transform;
   public bool enabled { get; set; } = true;
   public override string name { get => gameObject.name; set => gameObject.name = value; }
-  public string tag { get => gameObject.tag; set => gameObject.tag = value; }
   public bool CompareTag(string value) => gameObject.CompareTag(value);
   public T GetComponent<T>() => gameObject.GetComponent<T>();
-  public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
   public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
   internal Component Clone() => (Component)MemberwiseClone();
   internal void Wake() { if (!awake && !destroyed && gameObject.activeInHierarchy) { awake = true; Engine.Call(this, "Awake"); } }
@@ -107,7 +105,7 @@ namespace UnityEngine
  {
   Transform parentTransform; internal readonly List<Transform> children = new();
   public Vector3 localPosition; public Quaternion localRotation = Quaternion.identity; public Vector3 localScale = Vector3.one;
-  public Transform parent { get => parentTransform; set => SetParent(value); }
+  public Transform parent => parentTransform;
   public void SetParent(Transform value, bool worldPositionStays = true)
   {
    Vector3 p = position; Quaternion r = rotation; parentTransform?.children.Remove(this); parentTransform = value; value?.children.Add(this);
@@ -215,7 +213,7 @@ namespace UnityEngine
  public static class Mathf
  {
   public static float Max(float a, float b) => Math.Max(a, b); public static float Min(float a, float b) => Math.Min(a, b); public static float Abs(float f) => Math.Abs(f);
-  public static float Clamp(float v, float min, float max) => Math.Min(max, Math.Max(min, v)); public static int Clamp(int v, int min, int max) => Math.Min(max, Math.Max(min, v));
+  public static int Clamp(int v, int min, int max) => Math.Min(max, Math.Max(min, v));
   public static int CeilToInt(float f) => (int)Math.Ceiling(f);
  }
 
