@@ -5,7 +5,7 @@ using System.Linq;
 namespace UnityEngine
 {
  public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
- public struct RaycastHit { public Vector3 point; public float distance; public Collider collider; }
+ public struct RaycastHit { public Vector3 point; }
  public struct LayerMask
  {
   static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "Player", "Water", "UI", "Props", "HelmetVisor", "Room", "InteractableObject", "Foliage", "Colliders", "PhysicsObject", "Triggers", "MapRadar", "NavigationSurface", "RoomLight", "Anomaly", "LineOfSight", "Enemies", "PlayerRagdoll", "MapHazards", "ScanNode" };
@@ -58,7 +58,7 @@ namespace UnityEngine
   public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction query)
   {
    hit = default; Vector3 end = origin + direction.normalized * maxDistance; float best = 2;
-   foreach (var c in Colliders(layerMask, query)) { float t = c.Enter(origin, end); if (t < best) { best = t; hit = new RaycastHit { point = origin + (end - origin) * t, distance = maxDistance * t, collider = c }; } }
+   foreach (var c in Colliders(layerMask, query)) { float t = c.Enter(origin, end); if (t < best) { best = t; hit = new RaycastHit { point = origin + (end - origin) * t }; } }
    return best <= 1;
   }
   public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query) => Raycast(origin, direction, out _, maxDistance, layerMask, query);
@@ -72,7 +72,7 @@ namespace UnityEngine.AI
  public enum NavMeshBuildSourceShape { Box = 2 }
  public enum NavMeshPathStatus { PathComplete = 0, PathPartial = 1, PathInvalid = 2 }
  public struct NavMeshBuildSettings { }
- public struct NavMeshBuildSource { public NavMeshBuildSourceShape shape; public Vector3 size; public Matrix4x4 transform; public int area; }
+ public struct NavMeshBuildSource { public NavMeshBuildSourceShape shape; public Vector3 size; public Matrix4x4 transform; }
  public struct NavMeshHit { public Vector3 position; }
  public sealed class NavMeshPath { public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid; }
  public sealed class NavMeshData : Object { internal Bounds[] boxes; }

@@ -248,8 +248,7 @@ namespace UnityEngine
  public class Texture2D : Object
  {
   Color[] pixels;
-  public int width { get; } public int height { get; }
-  public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+  public Texture2D(int width, int height, TextureFormat format, bool mipChain) { pixels = new Color[width * height]; }
   public void SetPixels(Color[] colors) => pixels = colors;
   public void Apply() { }
   public void ReadPixels(Rect source, int x, int y) { }
