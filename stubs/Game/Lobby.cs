@@ -35,7 +35,7 @@ public static class Lobby
  /// <summary>The player picks up the nearest loose item within 3 m and holds it as its owner.</summary>
  public static GrabbableObject Grab(PlayerControllerB player)
  {
-  var item = UnityEngine.Object.FindObjectsOfType<GrabbableObject>().Where(g => !g.isHeld && Vector3.Distance(g.transform.position, player.transform.position) <= 3).OrderBy(g => Vector3.Distance(g.transform.position, player.transform.position)).FirstOrDefault();
+  var item = Nearest<GrabbableObject>(player, g => !g.isHeld);
   if (item == null) { Console.WriteLine("[Game] Nothing to pick up."); return null; }
   item.NetworkObject.ChangeOwnership(player.actualClientId); item.playerHeldBy = player; item.isHeld = true; item.parentObject = player.transform; player.currentlyHeldObjectServer = item;
   Console.WriteLine("[Game] " + player.playerUsername + " picks up " + item.itemProperties.itemName); item.SetControlTipsForItem(); return item;
@@ -52,8 +52,10 @@ public static class Lobby
  /// <summary>The player uses the nearest enabled interact trigger within 3 m.</summary>
  public static void Interact(PlayerControllerB player)
  {
-  var trigger = UnityEngine.Object.FindObjectsOfType<InteractTrigger>().Where(t => t.enabled && Vector3.Distance(t.transform.position, player.transform.position) <= 3).OrderBy(t => Vector3.Distance(t.transform.position, player.transform.position)).FirstOrDefault();
+  var trigger = Nearest<InteractTrigger>(player, t => t.enabled);
   if (trigger == null) { Console.WriteLine("[Game] Nothing to interact with."); return; }
   Console.WriteLine("[Game] " + player.playerUsername + " presses " + trigger.name); trigger.Interact(player.transform);
  }
+ static T Nearest<T>(PlayerControllerB player, Func<T, bool> usable) where T : Component =>
+  UnityEngine.Object.FindObjectsOfType<T>().Where(c => usable(c) && Vector3.Distance(c.transform.position, player.transform.position) <= 3).OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
 }
