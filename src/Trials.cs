@@ -235,6 +235,7 @@ namespace CrewTrials
                 var bot = Type.GetType("LethalAI.AiBot, LethalAI", false); var body = Type.GetType("LethalAI.NovaBody, LethalAI", false); var bots = Type.GetType("LethalAI.Bots, LethalAI", false);
                 if (bot == null || body == null || bots == null) return;
                 var current = bots.GetField("Current", BindingFlags.Static | BindingFlags.Public); int previous = (int)current.GetValue(null);
+                int firstPlate = -1;
                 try
                 {
                     for (int index = 0; index < 2; index++)
@@ -245,7 +246,7 @@ namespace CrewTrials
                         if (npc == null || !slots.Contains((int)npc.playerClientId)) continue;
                         if (entering) body.GetMethod("SendCommand")?.Invoke(null, new object[] { "wait", null });
                         string plate = "";
-                        if (TrialNet.Instance?.Phase == TrialPhase.Plates && TrialNet.Instance.Arena.Plates != null) { int assigned = Array.IndexOf(slots, (int)npc.playerClientId) % 2; Vector3 p = TrialNet.Instance.Arena.Plates[assigned]; var c = System.Globalization.CultureInfo.InvariantCulture; plate = " Deine zugewiesene Platte ist " + assigned + " bei x=" + p.x.ToString("0.00", c) + ", y=" + p.y.ToString("0.00", c) + ", z=" + p.z.ToString("0.00", c) + ". Gehe mit go_to dorthin und bleibe stehen; der andere Bot hat die andere Platte."; }
+                        if (TrialNet.Instance?.Phase == TrialPhase.Plates && TrialNet.Instance.Arena.Plates != null) { int assigned = firstPlate < 0 ? Array.IndexOf(slots, (int)npc.playerClientId) % 2 : 1 - firstPlate; firstPlate = assigned; Vector3 p = TrialNet.Instance.Arena.Plates[assigned]; var c = System.Globalization.CultureInfo.InvariantCulture; plate = " Deine zugewiesene Platte ist " + assigned + " bei x=" + p.x.ToString("0.00", c) + ", y=" + p.y.ToString("0.00", c) + ", z=" + p.z.ToString("0.00", c) + ". Gehe mit go_to dorthin und bleibe stehen; der andere Bot hat die andere Platte."; }
                         object ai = bot.GetMethod("Get")?.Invoke(null, new object[] { index });
                         ai?.GetType().GetMethod("OnEvent")?.Invoke(ai, new object[] { message + plate });
                     }

@@ -286,13 +286,16 @@ public class JobTests : World
     [Fact]
     public void Bots_AreToldThePhaseAndTheirPlate_InternsAreMovedAndDamaged()
     {
-        Start("[Trials]\nDurationSeconds = 30\n"); Bot(1); Begin(1);
+        Start("[Trials]\nDurationSeconds = 30\n"); Bot(1); Bot(3);
+        NetworkManager.Singleton.ConnectedClients[2] = new NetworkClient(); Player(2).isPlayerControlled = true; Player(2).actualClientId = 2;
+        Begin(1);
         Assert.Contains("[LethalAI] bot 0 command: wait", Out);
         Assert.Contains("[LethalAI] bot 0 hears: Echte Crew-Pruefung, Phase Sequence", Out);
         Assert.Contains("2=9002.00, 501.20, 9006.50", Out);
         Assert.Contains("[LethalInternship] intern Player #1 moved to (8999.00, 500.00, 9001.50) inside", Out);
         Sequence();
-        Assert.Contains("Deine zugewiesene Platte ist 1 bei x=9002.00", Out);
+        Assert.Contains(Out.Split('\n'), line => line.StartsWith("[LethalAI] bot 0 hears") && line.Contains("Platte ist 1 bei x=9002.00"));
+        Assert.Contains(Out.Split('\n'), line => line.StartsWith("[LethalAI] bot 1 hears") && line.Contains("Platte ist 0 bei x=8998.00"));
         Engine.Run(30);
         Assert.Equal(80, Player(1).health);
         Assert.Contains("[LethalInternship] intern Player #1 moved to (-0.40, 0.00, -1.00) outside", Out);
@@ -305,6 +308,8 @@ public class JobTests : World
         Engine.Run(.2f);
         Assert.StartsWith("{\"passed\":true,\"checks\":", File.ReadAllText(Path.Combine(root, "trial-qa-result.json")));
         Assert.Contains("TrialRuntimeQA PASS", Out);
+        Lobby.Grab(Player(0)); Use(0);
+        Assert.Contains("[Tip] Crew-Pruefung: Erst landen", Out);
     }
 
     [Fact]

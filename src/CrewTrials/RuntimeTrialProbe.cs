@@ -109,6 +109,8 @@ public sealed class RuntimeTrialProbe : MonoBehaviour
         Check(pending.Count == 1, "newer return replaces same-object deferred cargo");
         typeof(TrialNet).GetMethod("Clear", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(net, null);
         Check(pending.Count == 0, "session cleanup clears deferred native effects");
+        FieldInfo serial = typeof(TrialNet).GetField("serial", BindingFlags.Instance | BindingFlags.NonPublic);
+        serial.SetValue(net, Math.Max((int)serial.GetValue(net), cargo.Sequence));
     }
 
     private void Assets()

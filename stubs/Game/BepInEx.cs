@@ -54,7 +54,9 @@ namespace BepInEx.Configuration
   }
   public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
   {
-   var entry = new ConfigEntry<T> { Value = read.TryGetValue(section + "." + key, out var text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue };
+   var entry = new ConfigEntry<T> { Value = defaultValue };
+   if (read.TryGetValue(section + "." + key, out var text)) try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+    catch (Exception e) when (e is FormatException or OverflowException) { Console.WriteLine("[Warning:BepInEx] " + section + "." + key + " = " + text + " cannot be read; the default " + defaultValue + " stays."); }
    bound.Add((section, key, description, () => Convert.ToString(entry.Value, CultureInfo.InvariantCulture).ToLowerInvariant()));
    Directory.CreateDirectory(Path.GetDirectoryName(path));
    File.WriteAllText(path, string.Concat(bound.GroupBy(b => b.Section).Select(g => "[" + g.Key + "]\n\n" + string.Concat(g.Select(b => "## " + b.Description + "\n" + b.Key + " = " + b.Value() + "\n\n")))));

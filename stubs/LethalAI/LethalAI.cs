@@ -8,7 +8,7 @@ namespace LethalAI
  {
   public static int Current;
   internal static readonly List<PlayerControllerB> bodies = new();
-  public static void Add(PlayerControllerB body) { bodies.RemoveAll(b => b == null); bodies.Add(body); }
+  public static void Add(PlayerControllerB body) { bodies.RemoveAll(b => b == null); if (!bodies.Contains(body)) bodies.Add(body); }
  }
  public sealed class NovaBody
  {
