@@ -13,12 +13,12 @@ public sealed class Plugin:BaseUnityPlugin
 {
  internal static ManualLogSource Log;
  internal static GameObject RecorderPrefab;
- internal static ConfigEntry<bool> Samples,RenderPreview;
+ internal static ConfigEntry<bool> ShipRecorder,RenderPreview;
  internal static ConfigEntry<int> Duration,FailureDamage;
  void Awake()
  {
   Log=Logger;
-  Samples=Config.Bind("Trials","ShipRecorder",true,"Ein Rekorder je Lobby im Schiff.");Duration=Config.Bind("Trials","DurationSeconds",240,"Zeit fuer alle drei Aufgaben (30-900 Sekunden).");FailureDamage=Config.Bind("Trials","FailureDamage",20,"Normaler Spielschaden bei Scheitern (0-50), nur fuer Teilnehmer.");RenderPreview=Config.Bind("Diagnostics","RenderPreview",false,"Nur eigene HDRP-Vorschaubilder im isolierten RuntimeProbe; kein Spieltest.");
+  ShipRecorder=Config.Bind("Trials","ShipRecorder",true,"Ein Rekorder je Lobby im Schiff.");Duration=Config.Bind("Trials","DurationSeconds",240,"Zeit fuer alle drei Aufgaben (30-900 Sekunden).");FailureDamage=Config.Bind("Trials","FailureDamage",20,"Normaler Spielschaden bei Scheitern (0-50), nur fuer Teilnehmer.");RenderPreview=Config.Bind("Diagnostics","RenderPreview",false,"Nur eigene HDRP-Vorschaubilder im isolierten RuntimeProbe; kein Spieltest.");
   var prefab=NetworkPrefabs.CreateNetworkPrefab("ZenbeTia.CrewTrials.Recorder.v1");prefab.layer=6;prefab.tag="PhysicsProp";var net=prefab.GetComponent<NetworkObject>();net.AutoObjectParentSync=false;net.DontDestroyWithOwner=true;
   var meshRoot=TrialVisuals.Recorder(prefab.transform);
   var rb=prefab.AddComponent<Rigidbody>();rb.isKinematic=true;rb.useGravity=false;

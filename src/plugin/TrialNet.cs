@@ -191,7 +191,7 @@ public sealed class TrialNet : MonoBehaviour {
         foreach (var item in pendingCargo.ToArray()) if (item.Value.Packet.Epoch != epoch || Time.time >= item.Value.Until || TryCargo(item.Value.Packet)) pendingCargo.Remove(item.Key);
         if (!Server || round == null) return;
         if (policy.Active && (round.shipIsLeaving || round.firingPlayersCutsceneRunning || round.inShipPhase)) { policy.Abort(); Finish(true); }
-        if (!delivered && Plugin.Samples.Value && round.localPlayerController != null && round.localPlayerController.isPlayerControlled && round.middleOfShipNode != null) { delivered = true; UnityEngine.Object.Instantiate(Plugin.RecorderPrefab, round.middleOfShipNode.position + new Vector3(.3f, .35f, 1.4f), Quaternion.identity).GetComponent<NetworkObject>().Spawn(); }
+        if (!delivered && Plugin.ShipRecorder.Value && round.localPlayerController != null && round.localPlayerController.isPlayerControlled && round.middleOfShipNode != null) { delivered = true; UnityEngine.Object.Instantiate(Plugin.RecorderPrefab, round.middleOfShipNode.position + new Vector3(.3f, .35f, 1.4f), Quaternion.identity).GetComponent<NetworkObject>().Spawn(); }
         if (policy.Active) {
             bool missing = members.Any(m => !Alive(Player(m.Slot)) || (TrialTransfer.Intern(Player(m.Slot)) == null && !manager.ConnectedClients.ContainsKey(m.Client)));
             bool platesOk = PlatesOccupied(), exitOk = members.All(m => At(Player(m.Slot), Arena.Exit, 1.9f, 1.4f));
