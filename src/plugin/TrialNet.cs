@@ -77,7 +77,7 @@ public sealed class TrialNet : MonoBehaviour {
         }
         if (!Server || manager == null || !manager.ConnectedClients.ContainsKey(sender)) return;
         if (p.Kind == TrialMessage.Sync) {
-            if (syncDue.TryGetValue(sender, out float not) && Time.time < not) return;
+            if (syncDue.TryGetValue(sender, out float nextSync) && Time.time < nextSync) return;
             syncDue[sender] = Time.time + 1f;
             Send(sender, Packet(TrialMessage.Reset));
             foreach (Member m in members) Send(sender, MemberPacket(m));
@@ -94,10 +94,10 @@ public sealed class TrialNet : MonoBehaviour {
         if (p.Kind == TrialMessage.Use) {
             if (p.Code < 0 || p.Code > 1 || !recorders.TryGetValue(p.Source, out TrialRecorder recorder) || recorder == null || !recorder.IsSpawned || recorder.OwnerClientId != sender || recorder.playerHeldBy != player) return;
             bool recorderHeld = recorder.isHeld && !recorder.isPocketed && player.currentlyHeldObjectServer == recorder;
-            bool player0 = player.inTerminalMenu || player.isClimbingLadder || player.inSpecialInteractAnimation || player.isGrabbingObjectAnimation;
+            bool busy = player.inTerminalMenu || player.isClimbingLadder || player.inSpecialInteractAnimation || player.isGrabbingObjectAnimation;
             bool landed = round.shipHasLanded && !round.inShipPhase;
             var nearbyPlayers = round.allPlayerScripts.Where(x => Alive(x) && x.isInsideFactory == player.isInsideFactory && Vector3.Distance(x.transform.position, player.transform.position) <= 12f).Take(17).ToArray();
-            if (!TrialPolicy.Admission(Server, Alive(player), true, recorderHeld, player0, landed, policy.Active || Time.time < nextStart, nearbyPlayers.Length, Vector3.Distance(recorder.transform.position, player.transform.position), true)) { Notice(sender, p.Slot, landed ? "Noch eine Pruefung aktiv, Abklingzeit, oder Aktion gerade nicht moeglich." : "Erst landen, dann den Rekorder benutzen."); return; }
+            if (!TrialPolicy.Admission(Server, Alive(player), true, recorderHeld, busy, landed, policy.Active || Time.time < nextStart, nearbyPlayers.Length, Vector3.Distance(recorder.transform.position, player.transform.position), true)) { Notice(sender, p.Slot, landed ? "Noch eine Pruefung aktiv, Abklingzeit, oder Aktion gerade nicht moeglich." : "Erst landen, dann den Rekorder benutzen."); return; }
             Begin(player, nearbyPlayers, p.Code, sender);
             return;
         }
@@ -214,7 +214,7 @@ public sealed class TrialNet : MonoBehaviour {
     private void Changed() { Broadcast(StatePacket()); Speak(policy.Phase == TrialPhase.Plates ? (members.Count > 1 ? 1 : 2) : 3); Inform(false); }
     private void Inform(bool entering) {
         string text = policy.Phase == TrialPhase.Sequence ? "Druecke echte Interaktionsschalter in Reihenfolge BLAU, ROT, GELB (use_world_object)." : policy.Phase == TrialPhase.Plates ? "Fuenf Sekunden auf einer noch freien gelben Bodenplatte stehen. Die andere Person nimmt die andere Platte." : "Mit allen Teilnehmern drei Sekunden auf dem gruenen Ausgang stehen.";
-        string pos = policy.Phase == TrialPhase.Sequence ? "Tastenpositionen: " + string.Join("; ", Arena.Switches.Where(x => x.Key < 3).Select(x => x.Key + "=" + t(x.Value.position))) : policy.Phase == TrialPhase.Plates ? "Plattenpositionen: " + string.Join("; ", Arena.Plates.Select(t)) : "Ausgang: " + t(Arena.Exit);
+        string pos = policy.Phase == TrialPhase.Sequence ? "Tastenpositionen: " + string.Join("; ", Arena.Switches.Where(x => x.Key < 3).Select(x => x.Key + "=" + Format(x.Value.position))) : policy.Phase == TrialPhase.Plates ? "Plattenpositionen: " + string.Join("; ", Arena.Plates.Select(Format)) : "Ausgang: " + Format(Arena.Exit);
         TrialTransfer.InformBots(members.Select(m => m.Slot).ToArray(), "Echte Crew-Pruefung, Phase " + policy.Phase + ". " + text + " " + pos + ". Nur echte Aktionen und Positionen zaehlen. Ihr seid weiterhin Morty/Cartman; menschliche Teilnehmer bleiben Menschen. Bei Abbruch kehrt ihr sicher zurueck.", entering);
     }
     private void Finish(bool ship) {
@@ -236,7 +236,7 @@ public sealed class TrialNet : MonoBehaviour {
     private bool InArena(Vector3 position) { Vector3 d = position - Arena.Origin; return Mathf.Abs(d.x) < 30 && d.z > -30 && d.z < 60 && Mathf.Abs(d.y) < 30; }
     private void Clear() { Arena.Clear(); TrialPresentation.Clear(); policy = new TrialPolicy(); Phase = TrialPhase.Idle; Count = 0; members.Clear(); localMembers.Clear(); pendingCargo.Clear(); requests.Clear(); inputDue.Clear(); syncDue.Clear(); finishedAt = 0; }
     public void OnDestroy() { if (messaging != null) messaging.UnregisterNamedMessageHandler(Channel); Clear(); if (Instance == this) Instance = null; }
-    internal static string t(Vector3 v) => v.x.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " + v.y.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " + v.z.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string Format(Vector3 v) => v.x.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " + v.y.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + ", " + v.z.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
     private sealed class Member { internal int Slot, Flags; internal ulong Client; internal Vector3 Return; }
     private sealed class DeferredCargo { internal TrialPacket Packet; internal float Until; }
 }
