@@ -65,7 +65,7 @@ public sealed class TrialNet : MonoBehaviour {
     private void Receive(ulong sender, FastBufferReader reader) { try { Handle(sender, TrialPacket.Read(reader)); } catch (System.Exception e) { Plugin.Log.LogWarning("CrewTrials: Nachricht verworfen: " + e.Message); } }
 
     internal void Handle(ulong sender, TrialPacket p) {
-        if ((int)p.Kind >= 128) {
+        if (p.Kind >= TrialMessage.Reset) {
             if (sender != NetworkManager.ServerClientId) return;
             if (p.Kind == TrialMessage.Reset) {
                 if (!replay.Reset(p.Epoch, p.Sequence)) return;
@@ -155,7 +155,7 @@ public sealed class TrialNet : MonoBehaviour {
             case TrialMessage.State:
                 if (p.A < 0 || p.A > 6 || p.B < 0 || p.B > 16 || p.Code < 0 || p.Code > 1) return;
                 Phase = (TrialPhase)p.A; Count = p.B; remaining = p.Vector.x; held = p.Vector.y; sequence = (int)p.Vector.z; stateAt = Time.time;
-                if ((int)Phase >= 1 && (int)Phase <= 3) {
+                if (Phase >= TrialPhase.Sequence && Phase <= TrialPhase.Exit) {
                     if (!Arena.Exists || Arena.Enclosed != (p.Code == 1) || Vector3.Distance(Arena.Origin, p.Position) > .01f) Arena.Build(p.Code == 1, p.Position, true);
                     Arena.Apply(Phase);
                 } else if (Arena.Exists) Arena.Apply(Phase);
@@ -227,7 +227,7 @@ public sealed class TrialNet : MonoBehaviour {
             foreach (GrabbableObject grabbable in FindObjectsOfType<GrabbableObject>()) if (grabbable != null && grabbable.IsSpawned && !grabbable.isHeld && !grabbable.isHeldByEnemy && grabbable.playerHeldBy == null && grabbable.parentObject == null && InArena(grabbable.transform.position)) {
                 var c = Packet(TrialMessage.Cargo, grabbable.NetworkObjectId); c.Position = arrival + Vector3.up * .15f; c.Code = arrivalFlags; Broadcast(c);
             }
-            foreach (Member m in members) { Member dispatched = m; Vector3 pos = ship && round?.middleOfShipNode != null ? round.middleOfShipNode.position + new Vector3((m.Slot % 3 - 1) * .6f, .1f, 0) : m.Return; Transfer(dispatched, pos, ship ? 6 : m.Flags); }
+            foreach (Member m in members) { Vector3 pos = ship && round?.middleOfShipNode != null ? round.middleOfShipNode.position + new Vector3((m.Slot % 3 - 1) * .6f, .1f, 0) : m.Return; Transfer(m, pos, ship ? 6 : m.Flags); }
         }
         if (failed && !ship) foreach (Member m in members) { var p = Packet(TrialMessage.Damage, (ulong)m.Slot + 1); p.Slot = m.Slot; p.Code = Mathf.Clamp(Plugin.FailureDamage.Value, 0, 50); Broadcast(p); }
         TrialTransfer.InformBots(members.Select(x => x.Slot).ToArray(), "Die Crew-Pruefung ist beendet: " + policy.Phase + ". Ihr koennt wieder normale Aufgaben uebernehmen.", true);
