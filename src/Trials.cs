@@ -341,7 +341,7 @@ namespace CrewTrials
         internal static Material Material(string key, Color color)
         {
             if (materials.TryGetValue(key, out Material cached) && cached != null) return cached;
-            var material = new Material(Shader.Find("HDRP/Lit") ?? Shader.Find("Standard")) { name = "CrewTrials_" + key }; cached = material;
+            cached = new Material(Shader.Find("HDRP/Lit") ?? Shader.Find("Standard")) { name = "CrewTrials_" + key };
             foreach (string prop in new[] { "_BaseColor", "_Color" }) if (cached.HasProperty(prop)) cached.SetColor(prop, color);
             if (cached.HasProperty("_Smoothness")) cached.SetFloat("_Smoothness", 0.22f);
             materials[key] = cached; return cached;
