@@ -122,15 +122,14 @@ public sealed class RuntimeTrialProbe : MonoBehaviour
         Check(record.itemProperties.toolTips.Length == 3 && record.itemProperties.creditsWorth == 35, "both controls and shop price");
         ScanNodeProperties node = recorder.GetComponentInChildren<ScanNodeProperties>(true);
         Check(node != null && node.headerText == "Pruefungsrekorder" && node.gameObject.layer == 22 && node.maxRange == 18 && node.requiresLineOfSight, "recorder now exposes actual native scan label and controls at 18m");
-        BoxCollider row = recorder.GetComponent<BoxCollider>();
+        BoxCollider pickup = recorder.GetComponent<BoxCollider>();
         foreach (Renderer renderer in recorder.GetComponentsInChildren<Renderer>(true))
         {
-            Bounds _ = renderer.localBounds;
             Bounds bounds = renderer.bounds; bool inside = true;
             for (int x = -1; x <= 1; x += 2) for (int y = -1; y <= 1; y += 2) for (int z = -1; z <= 1; z += 2)
             {
                 Vector3 corner = recorder.transform.InverseTransformPoint(bounds.center + Vector3.Scale(bounds.extents, new Vector3(x, y, z)));
-                if (!new Bounds(row.center, row.size + Vector3.one * 0.005f).Contains(corner)) inside = false;
+                if (!new Bounds(pickup.center, pickup.size + Vector3.one * 0.005f).Contains(corner)) inside = false;
             }
             Check(inside, "pickup collider encloses " + renderer.name);
             Check(renderer.sharedMaterial != null && renderer.sharedMaterial.shader != null, "native material " + renderer.name);
