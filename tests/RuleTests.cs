@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-/// <summary>The rules the jobs rest on: the policy's order, timers and bounds, replay protection, packet checks, the moon course's ground and the switch reach.</summary>
+/// <summary>The rules the features rest on: the policy's order, timers and bounds, replay protection, packet checks, the moon course's ground and the switch reach.</summary>
 public class RuleTests : World
 {
     [Fact]

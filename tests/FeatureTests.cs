@@ -5,8 +5,8 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-/// <summary>One test a job of JOBS.md, each from the start as the example runs it.</summary>
-public class JobTests : World
+/// <summary>One test for each thing the plug-in does, each from the start as the example runs it.</summary>
+public class FeatureTests : World
 {
     [Fact]
     public void Load_ReadsConfigAndRegistersRecorderShopEntryAndRuntime()
