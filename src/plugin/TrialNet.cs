@@ -109,7 +109,7 @@ public sealed class TrialNet : MonoBehaviour {
         if (before != policy.Phase) Changed(); else Broadcast(StatePacket());
     }
     private static bool Alive(PlayerControllerB player) => player != null && player.isPlayerControlled && !player.isPlayerDead;
-    private static bool Owns(PlayerControllerB player, ulong sender) { var owner = TrialTransfer.Intern(player); return owner != null ? (ulong)(owner.GetType().GetProperty("OwnerClientId")?.GetValue(owner) ?? ulong.MaxValue) == sender : player.actualClientId == sender; }
+    private static bool Owns(PlayerControllerB player, ulong sender) { var intern = TrialTransfer.Intern(player); return intern != null ? (ulong)(intern.GetType().GetProperty("OwnerClientId")?.GetValue(intern) ?? ulong.MaxValue) == sender : player.actualClientId == sender; }
     internal static PlayerControllerB Player(int slot) => StartOfRound.Instance?.allPlayerScripts == null || slot < 0 || slot >= StartOfRound.Instance.allPlayerScripts.Length ? null : StartOfRound.Instance.allPlayerScripts[slot];
     private void Notice(ulong client, int slot, string text) { var p = Packet(TrialMessage.Notice); p.Slot = slot; p.Code = text.StartsWith("Erst") ? 0 : text.StartsWith("Zu wenig") ? 1 : text.StartsWith("Anlage") ? 2 : 3; Send(client, p); }
 
